@@ -233,6 +233,28 @@ namespace FirmwareUpdater
             }
         }
 
+        static void RunHIDTool(string command, string arguments)
+        {
+            var startInfo = new ProcessStartInfo
+            {
+                FileName = command,
+                Arguments = arguments,
+                UseShellExecute = true
+            };
+
+            using (Process process = Process.Start(startInfo)!)
+            {
+                // After a forced reset VmmHIDTool keeps its window open, so it is closed once
+                // maxWaitTime is over; the title of a console window is its program's full path.
+                if (!process.WaitForExit(maxWaitTime))
+                {
+                    IntPtr hWnd = FindWindow(null, Path.GetFullPath(command));
+                    SendMessage(hWnd, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
+                    process.WaitForExit();
+                }
+            }
+        }
+
         static bool IsDeviceDetected(string logFile)
         {
             // VmmHIDTool examines all HIDs and rebuilds the update.log file every time by default.
@@ -248,9 +270,7 @@ namespace FirmwareUpdater
         static (string?, string?) QueryFirmware(string toolUsed)
         {
             RunCommand(toolUsed, "-s -dump");
-            // The dump file name is read as written; the tool must produce a file with exactly
-            // this name in the working directory.
-            string dumpFile = "ump";
+            string dumpFile = "dump";
 
             if (File.Exists(dumpFile))
             {
@@ -270,7 +290,7 @@ namespace FirmwareUpdater
         /// <summary>
         /// Returns true when currentVersion is newer than newVersion, despite the parameter order.
         /// Text after the first '_' is ignored, cell 0 is skipped, cell 1 is compared as an
-        /// integer, then only the last and second-to-last digits of cell 2. Example: "V.2.105"
+        /// integer, then only the second-to-last and last digits of cell 2. Example: "V.2.105"
         /// against "V.2.103" gives true because 5 &gt; 3.
         /// </summary>
         static bool IsNewerVersion(string currentVersion, string newVersion)
@@ -292,18 +312,18 @@ namespace FirmwareUpdater
             // Only single digits of the minor cell are compared, so the minor cell must have at
             // least two characters and its last two must be digits, or int.Parse or the indexing
             // throws.
-            int curLast = int.Parse(curMinor[curMinor.Length - 1].ToString());
-            int newLast = int.Parse(newMinor[newMinor.Length - 1].ToString());
-            if (newLast > curLast)
-                return false;
-            if (newLast < curLast)
-                return true;
-
             int curSecLast = int.Parse(curMinor[curMinor.Length - 2].ToString());
             int newSecLast = int.Parse(newMinor[newMinor.Length - 2].ToString());
             if (newSecLast > curSecLast)
                 return false;
             if (newSecLast < curSecLast)
+                return true;
+
+            int curLast = int.Parse(curMinor[curMinor.Length - 1].ToString());
+            int newLast = int.Parse(newMinor[newMinor.Length - 1].ToString());
+            if (newLast > curLast)
+                return false;
+            if (newLast < curLast)
                 return true;
 
             // Equal major and equal last two minor digits count as not newer.
