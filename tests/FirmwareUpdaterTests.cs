@@ -11,20 +11,13 @@ namespace FirmwareUpdater.Tests
         static string Device(string name, string version, string ids = Usb) =>
             ids + "Firmware name: " + name + "\nFirmware version: " + version + "\n";
 
-        [Fact]
-        public void UnattendedUpdateOverUsb()
+        // Over USB VmmHIDTool updates the device; without USB ids, VmmDPTool64.
+        [Theory]
+        [InlineData(Usb)]
+        [InlineData("")]
+        public void UnattendedUpdate(string ids)
         {
-            using var updater = new Updater(Device("NWD_VMM_Adapter", "1.02.100"));
-            var (code, output) = updater.Run("-i");
-            Assert.Equal(0, code);
-            Assert.Contains(Updated + "1.02.105", output);
-            Assert.Contains("Firmware version: 1.02.105\n", updater.Device);
-        }
-
-        [Fact]
-        public void UnattendedUpdateOverDisplayPort()
-        {
-            using var updater = new Updater(Device("NWD_VMM_Adapter", "1.02.100", ids: ""));
+            using var updater = new Updater(Device("NWD_VMM_Adapter", "1.02.100", ids));
             var (code, output) = updater.Run("-i");
             Assert.Equal(0, code);
             Assert.Contains(Updated + "1.02.105", output);
@@ -36,7 +29,7 @@ namespace FirmwareUpdater.Tests
         {
             using var updater = new Updater(Device("NWD_VMM_Adapter", "1.02.100"));
             var stopwatch = Stopwatch.StartNew();
-            var (code, output) = updater.Run("-i -r -w1");
+            var (code, _) = updater.Run("-i -r -w1");
             Assert.InRange(stopwatch.Elapsed.TotalSeconds, 1, 8);
             Assert.Equal(0, code);
             Assert.Contains("Firmware version: 1.02.105\n", updater.Device);
