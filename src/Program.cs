@@ -20,13 +20,14 @@ namespace FirmwareUpdater
         private static extern IntPtr SendMessage(IntPtr hWnd, uint Msg, IntPtr wParam, IntPtr lParam);
 
         private static bool bHidToolReset = false;
+        private static bool isUnattended = false;
         private static int maxWaitTime = 10000; // ms
 
 
         static int Main(string[] args)
         {
             // if '-i' is specified, the program run in unattended mode
-            var isUnattended = args.Contains("-i");
+            isUnattended = args.Contains("-i");
 
             // if reset option is specified, vmmHidTool will reset the vmm device after firmware udpate
             bHidToolReset = args.Contains("-r");
@@ -83,7 +84,7 @@ namespace FirmwareUpdater
                     hitKeyToExitWithReminder();
             }
 
-            // Exit codes are -1 for no device, -2 for an unreadable dump, -3 for no firmware to
+            // Exit codes are -1 for no device (or an unreadable VID/PID table or a WMI error), -2 for an unreadable dump, -3 for no firmware to
             // apply, -4 for a failed update, and 0 for success.
             return res;
         }
@@ -142,9 +143,9 @@ namespace FirmwareUpdater
                 Console.WriteLine("The file VMM_Firmware_VID_PID_Table.txt could not be read.\n Please email support@northwind.example for further assistance if your product is made by Northwind Devices.\n");
                 // Let's check the exception information
                 Console.WriteLine(e.Message);
-                hitKeyToExit();
-                // The exit code is 0 here, the same as a successful run.
-                Environment.Exit(0);
+                if (!isUnattended)
+                    hitKeyToExit();
+                Environment.Exit(-1);
             }
 
             // The query matches only devices whose Caption contains "USB".
@@ -176,8 +177,9 @@ namespace FirmwareUpdater
             catch (ManagementException e)
             {
                 Console.WriteLine("An error occurred while querying for WMI data: " + e.Message);
-                hitKeyToExit();
-                Environment.Exit(0);
+                if (!isUnattended)
+                    hitKeyToExit();
+                Environment.Exit(-1);
             }
 
             return false;
@@ -209,9 +211,11 @@ namespace FirmwareUpdater
             }
 
             Console.WriteLine("Error: No updateable devices found. \nPlease insert Northwind Devices Product to your Windows PC and connect it to a monitor. Once connected, press 'Enter' to continue or 'Ctrl-C' to quit.");
+            if (isUnattended)
+                return null;
             while (Console.ReadKey().Key != ConsoleKey.Enter) { }
-            // If no tool finds a device, this waits for Enter and recurses, so the method returns
-            // only once a device is detected or the user quits with Ctrl-C.
+            // If no tool finds a device, this waits for Enter and recurses, so outside unattended
+            // mode the method returns only once a device is detected or the user quits with Ctrl-C.
             return (CheckDevice());
         }
 
@@ -228,7 +232,9 @@ namespace FirmwareUpdater
 
             using (Process process = Process.Start(startInfo))
             {
-                // The wait has no timeout, so a hung tool blocks the program.
+                // The output is read so that a full pipe can't block the tool; the wait has no
+                // timeout, so a hung tool blocks the program.
+                process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
             }
         }

@@ -88,13 +88,17 @@ namespace FirmwareUpdater.Tests
         }
 
         [Fact]
-        public void WaitsForADevice()
+        public void WaitsForADeviceUnlessUnattended()
         {
             using var updater = new Updater(null);
-            updater.Start("-i", "");
+            Assert.Equal(-1, updater.Run("-i", "").Item1);
+
+            updater.Start("", "");
             updater.WaitFor("No updateable devices found");
             File.WriteAllText(updater.In("device.txt"), Device("NWD_VMM_Adapter", "1.02.100"));
             updater.Keys("\r");
+            updater.WaitFor("Please unplug and plug your product");
+            updater.Keys("x");
             Assert.Equal(0, updater.End());
             Assert.Contains("Firmware version: 1.02.105\n", updater.Device);
         }
@@ -113,8 +117,8 @@ namespace FirmwareUpdater.Tests
 
             using var noTable = new Updater(Device("NWD_VMM_Adapter", "1.02.100"));
             File.Delete(noTable.In("VMM_Firmware_VID_PID_Table.txt"));
-            (code, output) = noTable.Run("-i", "x");
-            Assert.Equal(0, code);
+            (code, output) = noTable.Run("-i", "");
+            Assert.Equal(-1, code);
             Assert.Contains("The file VMM_Firmware_VID_PID_Table.txt could not be read", output);
             Assert.Contains("Firmware version: 1.02.100\n", noTable.Device);
         }
