@@ -84,8 +84,9 @@ namespace FirmwareUpdater
                     hitKeyToExitWithReminder();
             }
 
-            // Exit codes are -1 for no device (or an unreadable VID/PID table or a WMI error), -2 for an unreadable dump, -3 for no firmware to
-            // apply, -4 for a failed update, and 0 for success.
+            // Exit codes are -1 for no device (or an unreadable VID/PID table or a WMI error), -2
+            // for an unreadable dump, -3 for no firmware to apply, -4 for a failed update, and 0
+            // for success.
             return res;
         }
 
