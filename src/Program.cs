@@ -94,10 +94,7 @@ namespace FirmwareUpdater
         {
             /* Keep the console window open. */
             Console.WriteLine("Please hit any key to exit the program.\n");
-            ConsoleKeyInfo keyinfo = Console.ReadKey();
-            // The comparison result is not used; this line only consumes the key that was read.
-            if (keyinfo.Equals(keyinfo))
-            {/* Do nothing */}
+            Console.ReadKey();
         }
 
         static void hitKeyToExitWithReminder()
@@ -105,9 +102,7 @@ namespace FirmwareUpdater
             /* Keep the console window open. */
             Console.WriteLine("Please unplug and plug your product to enable the new firmware.\n");
             Console.WriteLine("Please hit any key to exit the program.\n");
-            ConsoleKeyInfo keyinfo = Console.ReadKey();
-            if (keyinfo.Equals(keyinfo))
-            {/* Do nothing */}
+            Console.ReadKey();
         }
 
         static bool CheckUSBVidPid()
