@@ -212,7 +212,7 @@ namespace FirmwareUpdater
             while (Console.ReadKey().Key != ConsoleKey.Enter) { }
             // If no tool finds a device, this waits for Enter and recurses, so outside unattended
             // mode the method returns only once a device is detected or the user quits with Ctrl-C.
-            return (CheckDevice());
+            return CheckDevice();
         }
 
         static void RunCommand(string command, string arguments)
@@ -413,7 +413,7 @@ namespace FirmwareUpdater
             }
 
 
-            return (firmwareToUpdate??"", newFirmware);
+            return (firmwareToUpdate, newFirmware);
         }
 
         static int UpdateFirmware(string toolUsed, (string, string) updateInfo)
