@@ -382,8 +382,8 @@ namespace FirmwareUpdater
                     if (IsNewerVersion(firmwareInfo.Item2, newFirmware))
                     {
                         Console.WriteLine("\nThe firmware version in your product is newer.\nDo you still want to update the firmware? (y/n)");
-                        var update2 = Console.ReadKey().Key;
-                        if (update2 != ConsoleKey.Y)
+                        var updateAnyway = Console.ReadKey().Key;
+                        if (updateAnyway != ConsoleKey.Y)
                             return (null, null);
                     }
                 }
@@ -399,8 +399,8 @@ namespace FirmwareUpdater
                 if (IsNewerVersion(firmwareInfo.Item2, newFirmware))
                 {
                     Console.WriteLine("The firmware version in your product is newer.\nDo you still want to update the firmware? (y/n)");
-                    var update1 = Console.ReadKey().Key;
-                    if (update1 != ConsoleKey.Y)
+                    var updateAnyway = Console.ReadKey().Key;
+                    if (updateAnyway != ConsoleKey.Y)
                         return (null, null);
                 }
             }
